@@ -1,0 +1,6 @@
+namespace dalrimex.Bus.Contracts;
+
+public interface IDataMessage<T>
+{
+    IList<T> Data { get; set; }
+}

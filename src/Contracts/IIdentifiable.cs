@@ -1,0 +1,6 @@
+namespace dalrimex.Bus.Contracts;
+
+public interface IIdentifiable<T>
+{
+    T Id { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace dalrimex.Bus.Locking;
+
+public interface ISagaStepEndDistributedLockHandle : IDisposable, IAsyncDisposable
+{
+    CancellationToken HandleLostToken { get; }
+}

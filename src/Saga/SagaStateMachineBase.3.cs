@@ -1,6 +1,5 @@
 using MassTransit;
 using dalrimex.Bus.Saga.Extensions;
-using dalrimex.Bus.Saga.Persistence;
 using dalrimex.Bus.Saga.Persistence.Base;
 using dalrimex.Bus.Saga.Services;
 

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using MassTransit;
-using MassTransit.EntityFrameworkCoreIntegration;
 using dalrimex.Bus.Saga.Activities;
 using dalrimex.Bus.Saga.Extensions;
 using dalrimex.Bus.Saga.Persistence;

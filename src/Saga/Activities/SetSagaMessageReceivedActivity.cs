@@ -2,7 +2,6 @@ using System.Linq.Expressions;
 using dalrimex.Bus.Saga.Extensions;
 using dalrimex.Bus.Saga.Persistence;
 using MassTransit;
-using MassTransit.EntityFrameworkCoreIntegration;
 using Microsoft.EntityFrameworkCore;
 
 namespace dalrimex.Bus.Saga.Activities;

@@ -2,7 +2,6 @@ using dalrimex.Bus.Locking;
 using dalrimex.Bus.Saga.Extensions;
 using dalrimex.Bus.Saga.Persistence;
 using MassTransit;
-using MassTransit.EntityFrameworkCoreIntegration;
 using Microsoft.EntityFrameworkCore;
 
 namespace dalrimex.Bus.Saga.Activities;

@@ -1,5 +1,3 @@
-using dalrimex.CQRS.Models;
-
 namespace dalrimex.Bus.Saga.Contracts;
 
 /// <summary>

@@ -21,13 +21,13 @@ public class SagaDbContext : MassTransit.EntityFrameworkCoreIntegration.SagaDbCo
     {
     }
 
-    public DbSet<SagaState> SynchroSagaStates => Set<SagaState>();
+    public DbSet<Base.SagaState> SynchroSagaStates => Set<Base.SagaState>();
 
     protected override IEnumerable<ISagaClassMap> Configurations
     {
         get
         {
-            yield return new SagaStateConfiguration();
+            yield return new Base.Configuration.SagaStateConfiguration();
         }
     }
 

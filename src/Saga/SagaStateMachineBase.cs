@@ -53,7 +53,7 @@ public abstract class SagaStateMachineBase<TSagaDbContext, TSagaState> : MassTra
             .Activity(x => x.OfType<SetSagaStepEndTimeActivity<TSagaDbContext, TSagaState, TResponse>>())
             .If(IsLastMessageReceived<TResponse, TMessage>, binder => binder
                 .TransitionTo(nextState)
-                .Then(context => context.Publish(new TNextCommand(), c => c.CorrelationId = context.Saga.CorrelationId))
+                .ThenAsync(context => context.Publish(new TNextCommand(), c => c.CorrelationId = context.Saga.CorrelationId))
             );
     }
 
@@ -69,7 +69,7 @@ public abstract class SagaStateMachineBase<TSagaDbContext, TSagaState> : MassTra
             .Activity(x => x.OfType<SetSagaStepEndTimeActivity<TSagaDbContext, TSagaState, TResponse>>())
             .If(IsLastMessageReceived<TResponse, TMessage>, binder => binder
                 .TransitionTo(nextState)
-                .Then(context => context.Publish(new TNextCommand(), c => c.CorrelationId = context.Saga.CorrelationId))
+                .ThenAsync(context => context.Publish(new TNextCommand(), c => c.CorrelationId = context.Saga.CorrelationId))
             );
     }
 

@@ -91,11 +91,14 @@ public class CacheLockedMachine : MassTransitStateMachine<SagaState>
         During(Initial, Receiving, When(Received)
             .Activity(x => x.OfType<SetSagaMessageReceivedActivity<SagaState, ThirdResponse>>())
             .Activity(x => x.OfType<SetSagaStepEndTimeActivity<SagaState, ThirdResponse>>())
-            .TransitionTo(Receiving));
+            .TransitionTo(Receiving), When(FinalReceived)
+            .Activity(x => x.OfType<SetSagaMessageReceivedActivity<FinalResponse>>())
+            .Activity(x => x.OfType<SetSagaStepEndTimeActivity<FinalResponse>>()));
     }
 
     public State Receiving { get; private set; } = null!;
     public Event<ThirdResponse> Received { get; private set; } = null!;
+    public Event<FinalResponse> FinalReceived { get; private set; } = null!;
 }
 
 public class SagaTests
@@ -223,6 +226,17 @@ public class SagaTests
         await Page(2);
         step = (await Saga(provider, correlationId, x => x.Steps.Single().EndTime is not null)).Steps.Single();
         Assert.NotNull(step.EndTime);
+        Assert.Empty(step.Pages);
+
+        await cache.SetStringAsync($"{correlationId}:FinalResponse", "locked");
+        await harness.Bus.Publish(new FinalResponse { CorrelationId = correlationId });
+        for (var i = 0; i < 100 && !harness.Published.Select<Fault<FinalResponse>>().Any(); i++) await Task.Delay(100);
+        Assert.Equal($"Saga message {correlationId}:FinalResponse is locked.", Cause(harness.Published.Select<Fault<FinalResponse>>().Single()));
+        await cache.RemoveAsync($"{correlationId}:FinalResponse");
+        await harness.Bus.Publish(new FinalResponse { CorrelationId = correlationId }, c => c.Headers.Set("page", 2));
+        step = (await Saga(provider, correlationId, x => x.Steps.Any(s => s.Name == "FinalResponse" && s.EndTime is not null)))
+            .Steps.Single(x => x.Name == "FinalResponse");
+        Assert.Equal((2, 1), (step.Order, step.MessageTotal));
         Assert.Empty(step.Pages);
     }
 

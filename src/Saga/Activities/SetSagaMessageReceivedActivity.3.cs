@@ -2,6 +2,7 @@ using dalrimex.Bus.Saga.Extensions;
 using dalrimex.Bus.Saga.Persistence;
 using MassTransit;
 using Microsoft.EntityFrameworkCore;
+using SagaState = dalrimex.Bus.Saga.Persistence.Base.SagaState;
 
 namespace dalrimex.Bus.Saga.Activities
 {

@@ -3,6 +3,7 @@ using dalrimex.Bus.Saga.Persistence;
 using MassTransit;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Distributed;
+using SagaState = dalrimex.Bus.Saga.Persistence.Base.SagaState;
 
 namespace dalrimex.Bus.Saga.Activities;
 

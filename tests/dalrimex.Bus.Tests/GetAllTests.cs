@@ -62,13 +62,21 @@ public class ReplicatedConsumer(SagaBusContext context) : MessageConsumerBase<Re
     public static readonly ConcurrentBag<Guid> Handled = [];
 
     public override Task Consume(ConsumeContext<Replicated> context) =>
-        Consume(context, c => Task.Run(() => Handled.Add(c.Message.Id)));
+        Consume(context, c =>
+        {
+            Handled.Add(c.Message.Id);
+            return Task.CompletedTask;
+        });
 }
 
 public class ReplicatedWithResultConsumer(SagaBusContext context) : MessageConsumerBase<ReplicatedWithResult, Guid>(context)
 {
     public override Task Consume(ConsumeContext<ReplicatedWithResult> context) =>
-        Consume(context, c => Task.Run(() => { ReplicatedConsumer.Handled.Add(c.Message.Id); return c.Message.Id; }));
+        Consume(context, c =>
+        {
+            ReplicatedConsumer.Handled.Add(c.Message.Id);
+            return Task.FromResult(c.Message.Id);
+        });
 }
 
 public class GetAllTests

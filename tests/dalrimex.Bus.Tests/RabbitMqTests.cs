@@ -138,7 +138,11 @@ public class RabbitMqTests
         var received = new TaskCompletionSource();
         var count = 0;
         var bus = await StartBus(cfg => cfg.ReceiveEndpoint("dalrimex-bus-tests-observers", e =>
-            e.Handler<Observed>(_ => Interlocked.Increment(ref count) == 2 ? Task.FromResult(received.TrySetResult()) : Task.CompletedTask)));
+            e.Handler<Observed>(_ =>
+            {
+                if (Interlocked.Increment(ref count) == 2) received.TrySetResult();
+                return Task.CompletedTask;
+            })));
         bus.ConnectConsumeObserver(new ConsumeObserver(consumed));
         bus.ConnectPublishObserver(new PublishObserver(published));
         try

@@ -1,7 +1,8 @@
 // Stand-in for MassTransit.EntityFrameworkCore (not served here): the saga repository on an
 // existing, scoped DbContext. The saga is loaded, added, updated and deleted through the consume
 // scope's TContext, the same instance that the state machine's activities get, and saved after the
-// state machine has run.
+// state machine has run. Each message runs in a database transaction on that TContext: committed once
+// the saga is saved, rolled back when the message faults.
 using MassTransit.Configuration;
 using MassTransit.Saga;
 using Microsoft.EntityFrameworkCore;
@@ -49,16 +50,19 @@ public sealed class DbContextSagaRepositoryContextFactory<TContext, TSaga>(
         context.Add("persistence", "entityFramework");
     }
 
-    public Task Send<T>(ConsumeContext<T> context, IPipe<SagaRepositoryContext<TSaga, T>> next)
+    public async Task Send<T>(ConsumeContext<T> context, IPipe<SagaRepositoryContext<TSaga, T>> next)
         where T : class
     {
-        return next.Send(new DbContextSagaRepositoryContext<TContext, TSaga, T>(dbContext, context, factory));
+        await using var transaction = await dbContext.Database.BeginTransactionAsync(context.CancellationToken);
+        await next.Send(new DbContextSagaRepositoryContext<TContext, TSaga, T>(dbContext, context, factory));
+        await transaction.CommitAsync(context.CancellationToken);
     }
 
     public async Task SendQuery<T>(ConsumeContext<T> context, ISagaQuery<TSaga> query,
         IPipe<SagaRepositoryQueryContext<TSaga, T>> next)
         where T : class
     {
+        await using var transaction = await dbContext.Database.BeginTransactionAsync(context.CancellationToken);
         var ids = await dbContext.Set<TSaga>()
             .Where(query.FilterExpression)
             .Select(x => x.CorrelationId)
@@ -66,6 +70,7 @@ public sealed class DbContextSagaRepositoryContextFactory<TContext, TSaga>(
 
         var repositoryContext = new DbContextSagaRepositoryContext<TContext, TSaga, T>(dbContext, context, factory);
         await next.Send(new DefaultSagaRepositoryQueryContext<TSaga, T>(repositoryContext, ids));
+        await transaction.CommitAsync(context.CancellationToken);
     }
 }
 

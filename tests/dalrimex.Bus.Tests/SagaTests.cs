@@ -184,24 +184,33 @@ public class SagaTests
     }
 
     [Fact]
-    public async Task Step_end_fails_while_its_redis_lock_is_held()
+    public async Task A_page_that_found_its_step_locked_records_nothing_and_ends_the_step_when_delivered_again()
     {
         var (provider, harness) = await StartSync(firstPages: 1);
         await using var _ = provider;
         var correlationId = NewId.NextGuid();
         var redis = await ConnectionMultiplexer.ConnectAsync(Settings.Redis);
-        await using var held = await new RedisDistributedLock($"{correlationId}:FirstResponse-lock", redis.GetDatabase()).TryAcquireAsync();
+        var held = await new RedisDistributedLock($"{correlationId}:FirstResponse-lock", redis.GetDatabase()).TryAcquireAsync();
 
         await harness.Bus.Publish(new StartSync { CorrelationId = correlationId });
 
         Assert.True(await harness.Published.Any<Fault<FirstResponse>>());
         Assert.Equal($"Saga message {correlationId}:FirstResponse is locked.", Cause(harness.Published.Select<Fault<FirstResponse>>().Single()));
-        Assert.Null((await Saga(provider, correlationId)).Steps.Single().EndTime);
-        SagaBusContext.Instance.Init(typeof(SagaState), []);
+        Assert.Empty((await Saga(provider, correlationId)).Steps);
+
+        await held!.DisposeAsync();
+        await harness.Bus.Publish(new FirstResponse { CorrelationId = correlationId, Data = ["FirstResponse 1"] }, c =>
+        {
+            c.Headers.Set("page", 1);
+            c.Headers.Set("messageTotal", 1);
+        });
+        var saga = await Saga(provider, correlationId, x => x.EndTime is not null);
+        Assert.Equal("Final", saga.CurrentState);
+        Assert.NotNull(saga.Steps.Single(x => x.Name == "FirstResponse").EndTime);
     }
 
     [Fact]
-    public async Task Cache_locked_activities_record_the_step_and_refuse_while_the_key_is_set()
+    public async Task Cache_locked_activities_refuse_while_the_key_is_set_and_record_the_page_once_it_is_removed()
     {
         var (provider, harness) = await Start(x => x.AddSagaStateMachine<CacheLockedMachine, SagaState>()
             .EntityFrameworkRepository(r => r.ExistingDbContext<SagaDbContext>()));
@@ -213,16 +222,24 @@ public class SagaTests
             c.Headers.Set("page", page);
             c.Headers.Set("messageTotal", 2);
         });
+        async Task<bool> Recorded(string step)
+        {
+            await using var scope = provider.CreateAsyncScope();
+            return await scope.ServiceProvider.GetRequiredService<SagaDbContext>().Set<Step>()
+                .AnyAsync(x => x.CorrelationId == correlationId && x.Name == step);
+        }
 
         await cache.SetStringAsync($"{correlationId}:ThirdResponse", "locked");
         await Page(1);
         Assert.True(await harness.Published.Any<Fault<ThirdResponse>>());
         Assert.Equal($"Saga message {correlationId}:ThirdResponse is locked.", Cause(harness.Published.Select<Fault<ThirdResponse>>().Single()));
+        Assert.False(await Recorded("ThirdResponse"));
+
+        await cache.RemoveAsync($"{correlationId}:ThirdResponse");
+        await Page(1);
         var step = (await Saga(provider, correlationId)).Steps.Single();
         Assert.Equal((1, 2, null), (step.Order, step.MessageTotal, step.EndTime));
         Assert.Equal([1], step.Pages.Select(x => x.PageNumber));
-
-        await cache.RemoveAsync($"{correlationId}:ThirdResponse");
         await Page(2);
         step = (await Saga(provider, correlationId, x => x.Steps.Single().EndTime is not null)).Steps.Single();
         Assert.NotNull(step.EndTime);
@@ -232,8 +249,9 @@ public class SagaTests
         await harness.Bus.Publish(new FinalResponse { CorrelationId = correlationId });
         for (var i = 0; i < 100 && !harness.Published.Select<Fault<FinalResponse>>().Any(); i++) await Task.Delay(100);
         Assert.Equal($"Saga message {correlationId}:FinalResponse is locked.", Cause(harness.Published.Select<Fault<FinalResponse>>().Single()));
+        Assert.False(await Recorded("FinalResponse"));
         await cache.RemoveAsync($"{correlationId}:FinalResponse");
-        await harness.Bus.Publish(new FinalResponse { CorrelationId = correlationId }, c => c.Headers.Set("page", 2));
+        await harness.Bus.Publish(new FinalResponse { CorrelationId = correlationId });
         step = (await Saga(provider, correlationId, x => x.Steps.Any(s => s.Name == "FinalResponse" && s.EndTime is not null)))
             .Steps.Single(x => x.Name == "FinalResponse");
         Assert.Equal((2, 1), (step.Order, step.MessageTotal));

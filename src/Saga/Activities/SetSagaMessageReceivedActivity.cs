@@ -64,8 +64,8 @@ public class SetSagaMessageReceivedActivity<TSagaDbContext, TSagaState, TMessage
             PageNumber = context.Headers.Get<int>("page") ?? 1
         });
 
-        // Saved before the next activity runs, so the receipt stays recorded even if a later
-        // activity faults.
+        // Saved before the next activity runs, so it can read this page; the message's transaction
+        // undoes the save when a later activity faults.
         await DbContext.SaveChangesAsync(context.CancellationToken);
 
         await next.Execute(context);

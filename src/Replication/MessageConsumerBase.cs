@@ -13,14 +13,15 @@ public abstract class MessageConsumerBase<TMessage, TResult>(SagaBusContext saga
 
     protected virtual async Task<TResult> Consume(ConsumeContext<TMessage> context, Func<ConsumeContext<TMessage>, Task<TResult>> func)
     {
-        // While a synchronization runs for the message's assembly, the message is republished
-        // instead of handled. This repeats every pass until the synchronization ends.
+        // While a synchronization runs for the message's assembly, the message is forwarded, with its
+        // headers, to this endpoint's own queue instead of handled, so no other subscriber gets it
+        // again. This repeats every pass until the synchronization ends.
         if (SagaBusContext.IsSynchroRunning(typeof(TMessage).Assembly))
         {
             // The delay holds the consumer for 5 seconds, which limits how fast the message is
-            // republished.
+            // forwarded.
             await Task.Delay(TimeSpan.FromSeconds(5));
-            await context.Publish(context.Message);
+            await context.Forward(context.ReceiveContext.InputAddress);
             // The caller gets default(TResult), which is null or zero, not a real result.
             return default;
         }
@@ -44,7 +45,7 @@ public abstract class MessageConsumerBase<TMessage>(SagaBusContext sagaBusContex
         if (SagaBusContext.IsSynchroRunning(typeof(TMessage).Assembly))
         {
             await Task.Delay(TimeSpan.FromSeconds(5));
-            await context.Publish(context.Message);
+            await context.Forward(context.ReceiveContext.InputAddress);
             return;
         }
 

@@ -69,6 +69,18 @@ public class ReplicatedConsumer(SagaBusContext context) : MessageConsumerBase<Re
         });
 }
 
+/// <summary>Another service's subscriber to <see cref="Replicated"/>.</summary>
+public class ReplicatedAudit : IConsumer<Replicated>
+{
+    public static readonly ConcurrentBag<Guid> Handled = [];
+
+    public Task Consume(ConsumeContext<Replicated> context)
+    {
+        Handled.Add(context.Message.Id);
+        return Task.CompletedTask;
+    }
+}
+
 public class ReplicatedWithResultConsumer(SagaBusContext context) : MessageConsumerBase<ReplicatedWithResult, Guid>(context)
 {
     public override Task Consume(ConsumeContext<ReplicatedWithResult> context) =>
@@ -91,7 +103,7 @@ public class GetAllTests
             .AddAutoMapper(c => c.CreateMap<Item, ItemMessage>())
             .AddSingleton(SagaBusContext.Instance)
             .AddMassTransitTestHarness(x => x.AddConsumers(typeof(ItemsConsumer), typeof(ItemIdsConsumer),
-                typeof(ReplicatedConsumer), typeof(ReplicatedWithResultConsumer)))
+                typeof(ReplicatedConsumer), typeof(ReplicatedWithResultConsumer), typeof(ReplicatedAudit)))
             .BuildServiceProvider(true);
         await using (var scope = provider.CreateAsyncScope())
         {
@@ -165,7 +177,7 @@ public class GetAllTests
     }
 
     [Fact]
-    public async Task Replicated_message_is_republished_while_its_assembly_synchronizes()
+    public async Task Replicated_message_is_sent_back_to_its_queue_while_its_assembly_synchronizes()
     {
         var (provider, harness) = await Start(0);
         await using var _ = provider;
@@ -181,11 +193,12 @@ public class GetAllTests
         Assert.DoesNotContain(withResult, ReplicatedConsumer.Handled);
         SagaBusContext.Instance.Stop(typeof(GetAllTests), "A", assembly);
 
-        Assert.Equal(2, (await Published<Replicated>(harness, 2)).Count);
-        Assert.Equal(2, (await Published<ReplicatedWithResult>(harness, 2)).Count);
-        for (var i = 0; i < 50 && !ReplicatedConsumer.Handled.Contains(withResult); i++) await Task.Delay(100);
+        for (var i = 0; i < 100 && !(ReplicatedConsumer.Handled.Contains(plain) && ReplicatedConsumer.Handled.Contains(withResult)); i++)
+            await Task.Delay(100);
+        await Task.Delay(500);
         Assert.Single(ReplicatedConsumer.Handled, plain);
         Assert.Single(ReplicatedConsumer.Handled, withResult);
+        Assert.Single(ReplicatedAudit.Handled, plain);
     }
 
     [Fact]

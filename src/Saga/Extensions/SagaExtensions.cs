@@ -43,7 +43,7 @@ public static partial class SagaExtensions
 
         // Only a lowercase letter or digit followed by a capital is split. CorrelationId gives
         // correlation_id, but HTTPCode gives httpcode.
-        return startUnderscores + SnakeCaseRegex().Replace(input, "$1_$2").ToLowerInvariant();
+        return startUnderscores + SnakeCaseRegex().Replace(input[startUnderscores.Length..], "$1_$2").ToLowerInvariant();
     }
 
     [GeneratedRegex("^_+")]

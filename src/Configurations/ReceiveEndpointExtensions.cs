@@ -20,9 +20,8 @@ public static class ReceiveEndpointExtensions
 
         if (concurrency.HasValue)
         {
-            var c = concurrency.Value;
-            endpoint.PrefetchCount = c;
-            endpoint.ConcurrentMessageLimit = c;
+            endpoint.PrefetchCount = concurrency.Value;
+            endpoint.ConcurrentMessageLimit = concurrency.Value;
         }
     }
 }

@@ -11,9 +11,9 @@ public sealed class StringOrListOneOfConverter<T> : JsonConverter<OneOf<string, 
         using var document = JsonDocument.ParseValue(ref reader);
         return document.RootElement.ValueKind switch
         {
-            JsonValueKind.Array => (OneOf<string, List<T>>)JsonSerializer.Deserialize<List<T>>(document, options)!,
-            JsonValueKind.Null => (OneOf<string, List<T>>)(string)null!,
-            _ => (OneOf<string, List<T>>)document.RootElement.ToString()
+            JsonValueKind.Array => JsonSerializer.Deserialize<List<T>>(document, options)!,
+            JsonValueKind.Null => (string)null!,
+            _ => document.RootElement.ToString()
         };
     }
 

@@ -65,7 +65,7 @@ namespace dalrimex.Bus.Saga
                         // Every page reuses the request's correlation id so the receiver can
                         // gather the pages of one request.
                         c.CorrelationId = context.CorrelationId;
-                        ((CorrelatedByGuid)c.Message).CorrelationId = context.CorrelationId ?? Guid.Empty;
+                        c.Message.CorrelationId = context.CorrelationId ?? Guid.Empty;
                         // The page and messageTotal headers let the receiver tell when the last
                         // page has arrived.
                         c.Headers.Set("page", page);

@@ -1,4 +1,3 @@
-using dalrimex.Bus.Saga.Contracts;
 using MassTransit;
 using MediatR;
 using System;
@@ -41,13 +40,13 @@ namespace dalrimex.Bus.Saga
         {
             // The query gets no sort or page settings, so the whole identifier list is loaded in
             // one call.
-            IList<TIds> Ids = await Mediator.Send(new TMediatorGetAllIdsQuery(), context.CancellationToken);
+            IList<TIds> ids = await Mediator.Send(new TMediatorGetAllIdsQuery(), context.CancellationToken);
 
             await context.RespondAsync(
                 new TConsumeIdsResponse
                 {
                     CorrelationId = Guid.NewGuid(),
-                    Data = Ids
+                    Data = ids
                 },
                 c =>
                 {
@@ -55,7 +54,7 @@ namespace dalrimex.Bus.Saga
                     // replacing the new Guid set above; with no request id the message id becomes
                     // Guid.Empty.
                     c.CorrelationId = context.CorrelationId;
-                    ((CorrelatedByGuid)c.Message).CorrelationId = context.CorrelationId ?? Guid.Empty;
+                    c.Message.CorrelationId = context.CorrelationId ?? Guid.Empty;
                     // Fixed headers match the paged consumer's format, so receivers treat this as
                     // page 1 of 1.
                     c.Headers.Set("page", 1);

@@ -52,9 +52,7 @@ public class SetSagaStepEndTimeActivity<TMessage> : IStateMachineActivity<SagaSt
 
         try
         {
-            var query = _dbContext.Set<Step>().AsSplitQuery().Include(x => x.Pages);
-
-            var step = await query
+            var step = await _dbContext.Set<Step>().AsSplitQuery().Include(x => x.Pages)
                 .SingleAsync(x => x.CorrelationId == context.Saga.CorrelationId &&
                                   x.Name == messageFullName, context.CancellationToken);
 

@@ -51,8 +51,7 @@ public static class SagaHelpers
         // registration.
         services.AddSingleton<ISagaStepEndDistributedLock>(sp =>
         {
-            var mux = factory(sp);
-            return new SagaStepEndDistributedLock(mux, new SagaStepEndDistributedLockOptions
+            return new SagaStepEndDistributedLock(factory(sp), new SagaStepEndDistributedLockOptions
             {
                 CacheKeyPrefix = opts.LockKeyPrefix,
                 AbandonTimeout = opts.LockAbandonTimeout

@@ -54,12 +54,7 @@ public sealed class SagaBusContext
         // Builds one fresh State per assembly of each segment; e.g. two segments with three
         // assemblies each give six State entries.
         var stateByAssemblyBySegment = firstCommandByAssemblyBySegment
-            .Select(x => new
-            {
-                Key = x.Key,
-                Assemblies = x.Value.Keys
-            })
-            .ToDictionary(x => x.Key, x => x.Assemblies.ToDictionary(y => y, _ => new State()));
+            .ToDictionary(x => x.Key, x => x.Value.Keys.ToDictionary(y => y, _ => new State()));
 
 
         if (!StateByAssemblyBySegment.TryAdd(saga, stateByAssemblyBySegment))

@@ -83,8 +83,8 @@ public abstract class SagaStateMachineBase<TSagaDbContext, TSagaState> : MassTra
             .Activity(x => x.OfType<TActivity>())
             .Activity(x => x.OfType<SetSagaStepEndTimeActivity<TSagaDbContext, TSagaState, TResponse>>())
             .If(IsLastMessageReceived<TResponse, TMessage>, binder => binder
-                .Then(binder => SagaBusContext.Stop(typeof(TSagaState), key, typeof(TResponse).Assembly))
-                .IfElse(binder => SagaBusContext.NotCompleted(typeof(TSagaState), key).Any(),
+                .Then(context => SagaBusContext.Stop(typeof(TSagaState), key, typeof(TResponse).Assembly))
+                .IfElse(context => SagaBusContext.NotCompleted(typeof(TSagaState), key).Any(),
                     binder => binder
                         .TransitionTo(initialState)
                         .ThenAsync(context => PublishNotCompletedAsync(context, key)),
@@ -103,8 +103,8 @@ public abstract class SagaStateMachineBase<TSagaDbContext, TSagaState> : MassTra
             .Activity(x => x.OfType<TActivity>())
             .Activity(x => x.OfType<SetSagaStepEndTimeActivity<TSagaDbContext, TSagaState, TResponse>>())
             .If(IsLastMessageReceived<TResponse, TMessage>, binder => binder
-                .Then(binder => SagaBusContext.Stop(typeof(TSagaState), key, typeof(TResponse).Assembly))
-                .IfElse(binder => SagaBusContext.NotCompleted(typeof(TSagaState), key).Any(),
+                .Then(context => SagaBusContext.Stop(typeof(TSagaState), key, typeof(TResponse).Assembly))
+                .IfElse(context => SagaBusContext.NotCompleted(typeof(TSagaState), key).Any(),
                     binder => binder
                         .TransitionTo(initialState)
                         .ThenAsync(context => PublishNotCompletedAsync(context, key)),

@@ -7,7 +7,7 @@ using SagaState = dalrimex.Bus.Saga.Persistence.Base.SagaState;
 namespace dalrimex.Bus.Saga.Activities
 {
     /// <summary>
-    /// This activity is used to indicate the process was triggered by the current sagar message (i.e. the saga was triggered)
+    /// This activity is used to indicate the process was triggered by the current saga message (i.e. the saga was triggered)
     /// </summary>
     public class SetSagaMessageReceivedActivity<TMessage> : IStateMachineActivity<SagaState, TMessage>
         where TMessage : class

@@ -30,20 +30,20 @@ public class SetSagaMessageReceivedActivity<TSagaState, TMessage>(SagaDbContext 
         
         // Loads every step of this saga, so one query gives both the existing step and the highest
         // order number.
-        var data = await dbContext.Set<Step>()
+        var steps = await dbContext.Set<Step>()
             .Include(x => x.Pages)
             .AsSplitQuery()
             .Where(x => x.CorrelationId == context.Saga.CorrelationId)
             .ToListAsync(context.CancellationToken);
 
         // Step names must be unique per saga, otherwise SingleOrDefault throws.
-        var step = data.SingleOrDefault(x => x.Name == messageFullName);
+        var step = steps.SingleOrDefault(x => x.Name == messageFullName);
         if (step == null)
         {
             step = new Step()
             {
                 CorrelationId = context.Saga.CorrelationId,
-                Order = (data.Max(x => (int?)x.Order) ?? 0) + 1,
+                Order = (steps.Max(x => (int?)x.Order) ?? 0) + 1,
                 AssemblyName = typeof(TMessage).Assembly.GetName().Name!,
                 Name = messageFullName,
                 StartTime = DateTime.UtcNow,

@@ -14,6 +14,5 @@ public abstract class SagaStateMachineBase<TSagaState> : SagaStateMachineBase<Sa
 {
     protected SagaStateMachineBase(SagaBusContext sagaBusContext, TimeProvider? timeProvider = null) : base(sagaBusContext, timeProvider)
     {
-#pragma warning disable IL3050
     }
 }

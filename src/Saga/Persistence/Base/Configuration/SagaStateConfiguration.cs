@@ -5,9 +5,5 @@ namespace dalrimex.Bus.Saga.Persistence.Base.Configuration
     /// </summary>
     public class SagaStateConfiguration : dalrimex.Bus.Saga.Persistence.Configuration.SagaStateConfigurationBase<dalrimex.Bus.Saga.Persistence.Base.SagaState>
     {
-        public SagaStateConfiguration() : base()
-        {
-
-        }
     }
 }

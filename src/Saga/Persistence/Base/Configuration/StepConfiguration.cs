@@ -7,9 +7,5 @@ namespace dalrimex.Bus.Saga.Persistence.Base.Configuration
     /// </summary>
     public class StepConfiguration : dalrimex.Bus.Saga.Persistence.Configuration.StepConfigurationBase<dalrimex.Bus.Saga.Persistence.Step>
     {
-        public StepConfiguration() : base()
-        {
-
-        }
     }
 }

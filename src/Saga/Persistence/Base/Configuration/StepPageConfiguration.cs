@@ -5,9 +5,5 @@ namespace dalrimex.Bus.Saga.Persistence.Base.Configuration
     /// </summary>
     public class StepPageConfiguration : dalrimex.Bus.Saga.Persistence.Configuration.StepPageConfigurationBase<dalrimex.Bus.Saga.Persistence.StepPage>
     {
-        public StepPageConfiguration() : base()
-        {
-
-        }
     }
 }

@@ -4,7 +4,6 @@ using Microsoft.Extensions.Logging;
 
 internal static partial class ObserverLog
 {
-#pragma warning disable SA1310
     /// <summary>
     /// Source-generated logging method; keep each EventId unique so log queries can tell received
     /// from sent pages.
@@ -32,5 +31,4 @@ internal static partial class ObserverLog
         string busMessageType,
         object page,
         object total);
-#pragma warning restore SA1310
 }
